@@ -4,7 +4,7 @@ using TradingViewDebug;
 
 namespace PrineVik.DailyLevels;
 
-internal sealed class LevelsPanel : Form {
+internal sealed partial class LevelsPanel : Form {
     private sealed record Palette(Color Canvas, Color Surface, Color Text, Color Muted, Color Line, Color Accent, Color Connected) {
         internal static readonly Palette Dark = new(C("#201F28"), C("#2B2A33"), C("#F1F0F4"), C("#B6B4C0"), C("#42414B"), C("#0A66D6"), C("#80D5B7"));
         internal static readonly Palette Light = new(C("#F4F3F6"), Color.White, C("#24232B"), C("#656370"), C("#D7D6DE"), C("#0A60C8"), C("#17694F"));

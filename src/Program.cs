@@ -1,0 +1,10 @@
+namespace PrineVik.DailyLevels;
+
+internal static class Program {
+    [STAThread]
+    private static void Main() {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new LevelsPanel());
+    }
+}
