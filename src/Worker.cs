@@ -77,10 +77,11 @@ internal static class Worker {
         object result;
         if (command == "level_theme") {
             var theme = Option(arguments, "--theme") ?? "dark";
-            var lines = drawn?.Lines.Select(l => l with { Color = Kinds.Value.Paint(KindOf(l.Kind).color, theme) }).ToArray() ?? [];
-            var own = Own(drawn, chart).Select(l => lines.First(n => n.EntityId == l.EntityId)).ToArray();
+            var restyled = drawn is null ? null : drawn with {
+                Theme = theme, Lines = drawn.Lines.Select(l => l with { Color = Kinds.Value.Paint(KindOf(l.Kind).color, theme) }).ToArray() };
+            var own = Own(restyled, chart);
             await Evaluate(chart, $"for (const l of {Json(own)}) chart.getShapeById(l.entity_id).setProperties({{ linecolor: l.color }}); return true;");
-            if (drawn is not null) records[chart.Scope] = drawn with { Theme = theme, Lines = lines };
+            if (restyled is not null) records[chart.Scope] = restyled;
             result = new { restyled = own.Length, symbol = chart.Symbol };
         } else if (command == "daily_levels" && arguments.Contains("--clear-unowned")) {
             if (Option(arguments, "--expected-clear-scope") != chart.Scope || Option(arguments, "--expected-clear-target") != target.GetProperty("id").GetString())
@@ -97,18 +98,19 @@ internal static class Worker {
             var theme = Option(arguments, "--theme") ?? "dark";
             var asked = arguments.SkipWhile(a => a != "--level-types").Skip(1).TakeWhile(a => !a.StartsWith("--")).ToArray();
             var (found, skipped) = Levels(chart.Bars, chart.Resolution, asked);
-            var planned = found.Select(f => (Kind: KindOf(f.Key), Price: f.Value)).OrderByDescending(f => f.Price).ToArray();
+            var planned = (from f in found let kind = KindOf(f.Key) orderby f.Value descending
+                           select (Kind: kind, Price: f.Value, Color: Kinds.Value.Paint(kind.color, theme))).ToArray();
             var ids = await Evaluate(chart, $$"""
                 for (const l of {{Json(Own(drawn, chart))}}) chart.removeEntity(l.entity_id);
                 const ids = [];
                 for (const l of {{Json(planned.Select(p => new { time = chart.Bars[^1][0], price = p.Price, text = p.Kind.title,
-                    color = Kinds.Value.Paint(p.Kind.color, theme), style = p.Kind.linestyle }))}})
+                    color = p.Color, style = p.Kind.linestyle }))}})
                     ids.push(await chart.createShape({ time: l.time, price: l.price },
                         { shape: "horizontal_line", text: l.text, overrides: { linecolor: l.color, linestyle: l.style, linewidth: 2 } }));
                 return ids;
                 """);
             var lines = planned.Zip(ids.EnumerateArray(), (p, id) => new Line(id.ToString(), p.Kind.kind, p.Price, p.Kind.title,
-                p.Kind.explanation, Kinds.Value.Paint(p.Kind.color, theme), p.Kind.linestyle)).ToArray();
+                p.Kind.explanation, p.Color, p.Kind.linestyle)).ToArray();
             records[chart.Scope] = new Drawn(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), asked, skipped, theme, lines);
             result = new { symbol = chart.Symbol, levels = lines };
         } else throw new InvalidOperationException($"Unknown command {command}.");
