@@ -434,6 +434,8 @@ internal sealed partial class LevelsPanel : Form {
     private readonly CancellationTokenSource lifetime = new();
     private readonly Account account; private readonly Catalog catalog;
     private readonly Dictionary<string, CheckBox> boxes = [];
+    // One font for every group header, as rebuilt headers are disposed without their fonts.
+    private readonly Font groupFont = new("Segoe UI Semibold", 9F);
     private CancellationTokenSource? observer;
     private string? chartSymbol, chartPane, chartTiming;
     private DateTime openingUntil;
@@ -609,9 +611,10 @@ internal sealed partial class LevelsPanel : Form {
         billing.Enabled = restore.Enabled = account.Available && !busy;
         if (accountShortcut is not null) accountShortcut.Enabled = billing.Enabled;
         // When the drawn kinds differ from the checked ones, Draw becomes "Apply changes" and the
-        // status says selections changed.
+        // status says selections changed. Both keep their text while a call is in flight, as the
+        // disabled list then reports every box disabled and so none selected.
         var changed = drawnKinds is not null && !drawnKinds.SetEquals(Selected);
-        draw.Text = changed ? "Apply changes" : "Draw levels";
+        if (!busy) draw.Text = changed ? "Apply changes" : "Draw levels";
         skipped.Visible = !settings.Mini && omissions.Count > 0 && snapshotReady;
         // The connection notice row is hidden once connected.
         if (connection.Parent is not null) connection.Parent.Visible = !ready;
@@ -875,7 +878,7 @@ internal sealed partial class LevelsPanel : Form {
     private void BuildGroup(string key, string title, IEnumerable<Category> items, bool parentVisible = true) {
         var list = items.ToArray(); if (!parentVisible || list.Length == 0) return;
         var expanded = !settings.Collapsed.Contains(key);
-        var toggle = new Button { AutoSize = false, Height = LogicalToDeviceUnits(28), Font = new Font("Segoe UI Semibold", 9F), FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft, Text = (expanded ? "▾  " : "▸  ") + title, AccessibleName = title, Margin = new Padding(0, 5, 0, 1) };
+        var toggle = new Button { AutoSize = false, Height = LogicalToDeviceUnits(28), Font = groupFont, FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft, Text = (expanded ? "▾  " : "▸  ") + title, AccessibleName = title, Margin = new Padding(0, 5, 0, 1) };
         toggle.FlatAppearance.BorderSize = 0;
         // Add returns false when the key is already collapsed, so the click toggles it; the whole
         // list is then rebuilt.
