@@ -552,7 +552,7 @@ internal sealed partial class LevelsPanel : Form {
         actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         draw.AutoSize = clear.AutoSize = false; draw.Dock = clear.Dock = DockStyle.Fill;
         draw.Margin = new Padding(0, 0, 4, 0); clear.Margin = new Padding(4, 0, 0, 0);
-        var actionButtons = new[] { draw, clear }; foreach (var button in actionButtons) button.Padding = new Padding(2, 4, 2, 4);
+        foreach (var button in new[] { draw, clear }) button.Padding = new Padding(2, 4, 2, 4);
         draw.Font = new Font(Font, FontStyle.Bold); draw.BackColor = Color.FromArgb(30, 92, 172); draw.ForeColor = Color.White;
         skipped.Click += (_, _) => ShowOmissions();
         actions.Controls.AddRange(new Control[] { draw, clear }); layout.Controls.Add(actions, 0, 5);
