@@ -647,7 +647,7 @@ internal sealed partial class LevelsPanel : Form {
             // The connect button appears only for port 9222 and only while that port is unused.
             connect.Visible = !ready && !opening && portAvailable && Worker.Port == 9222;
         }
-        catch (Exception failure) { if (IsDisposed) return; ready = false; portAvailable = false; connection.Text = "TradingView unavailable"; help.SetToolTip(connection, failure.Message); connect.Visible = false; }
+        catch (Exception error) { if (IsDisposed) return; ready = false; portAvailable = false; connection.Text = "TradingView unavailable"; help.SetToolTip(connection, error.Message); connect.Visible = false; }
         finally {
             checking = false;
             if (!IsDisposed) {
